@@ -1,0 +1,11 @@
+using Dorrevio.Net.Models.Security;
+
+namespace Dorrevio.Net.Managers.Authorization
+{
+    public interface IAuthorizationManager
+    {
+        bool IsFeatureAuthorized(FEATURE feature);
+
+        string GetAuthorizedAccount();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dorrevio.Net.Models.Security.Authentication
+{
+    public class AppUserCredentials
+    {
+        public string Username { get; set; }
+        public string ApiKey { get; set; }
+    }
+}

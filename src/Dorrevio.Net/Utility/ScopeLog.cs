@@ -1,0 +1,27 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using log4net;
+
+namespace Dorrevio.Net.Utility
+{
+    /// <summary>
+    /// Logs the entry and exit of the method that creates it.
+    /// </summary>
+    public class ScopeLog : IDisposable
+    {
+        private static readonly ILog log = LogManager.GetLogger(typeof(ScopeLog));
+        private readonly string _method;
+
+        public ScopeLog([CallerFilePath] string file = "", [CallerMemberName] string method = "")
+        {
+            _method = Path.GetFileNameWithoutExtension(file) + "." + method;
+            log.Debug("Entering " + _method);
+        }
+
+        public void Dispose()
+        {
+            log.Debug("Leaving " + _method);
+        }
+    }
+}

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+// The program keeps its database and sign-ins in process-wide state: one test class at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace api.Tests
+{
+    /// <summary>
+    /// The program on a temporary database file of its own.
+    /// </summary>
+    public class ApiFactory : WebApplicationFactory<Program>
+    {
+        private readonly string _databaseFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.UseSetting("ConnectionStrings:Dorrevio", "Data Source=" + _databaseFile);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            SqliteConnection.ClearAllPools();
+            File.Delete(_databaseFile);
+        }
+    }
+
+    public abstract class ApiTest : IClassFixture<ApiFactory>
+    {
+        protected readonly HttpClient Client;
+
+        protected ApiTest(ApiFactory factory)
+        {
+            Client = factory.CreateClient();
+        }
+
+        protected Task<HttpResponseMessage> Send(HttpMethod method, string path, string token = null, object json = null, Dictionary<string, string> form = null, Dictionary<string, string> headers = null)
+        {
+            var request = new HttpRequestMessage(method, path);
+            if (token != null)
+            {
+                request.Headers.Add("X-Auth-Token", token);
+            }
+            foreach (var header in headers ?? new Dictionary<string, string>())
+            {
+                request.Headers.Add(header.Key, header.Value);
+            }
+            request.Content = form != null ? new FormUrlEncodedContent(form) : json != null ? JsonContent.Create(json) : null;
+            return Client.SendAsync(request);
+        }
+
+        protected static async Task<JsonElement> Json(HttpResponseMessage response)
+        {
+            Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {await response.Content.ReadAsStringAsync()}");
+            return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+        }
+
+        protected static async Task AssertStatus(HttpStatusCode expected, Task<HttpResponseMessage> request, string bodyContains = null)
+        {
+            var response = await request;
+            string body = await response.Content.ReadAsStringAsync();
+            Assert.True(expected == response.StatusCode, $"expected {expected}, got {(int)response.StatusCode}: {body}");
+            Assert.Contains(bodyContains ?? "", body);
+        }
+
+        protected async Task<string> SignIn(string username = "alice", string apiKey = "alice-api-key-0001")
+        {
+            var ticket = await Json(await Send(HttpMethod.Post, "v1.0/auth/appuser", json: new { Username = username, ApiKey = apiKey }));
+            return ticket.GetProperty("AuthToken").GetString();
+        }
+    }
+}

@@ -12,7 +12,9 @@ using Microsoft.Extensions.Hosting;
 using Dorrevio.Net.Core.Security.LoginTicket;
 using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.ExternalAPIs.Gallerel;
+using Dorrevio.Net.Managers.Agent;
 using Dorrevio.Net.Managers.Authorization;
+using Dorrevio.Net.Managers.Kronos;
 using Dorrevio.Net.Utility;
 
 namespace api
@@ -29,6 +31,8 @@ namespace api
             });
             builder.Services.Configure<ApiBehaviorOptions>(options => options.SuppressModelStateInvalidFilter = true);
             builder.Services.AddScoped<IAuthorizationManager, AuthorizationManager>();
+            builder.Services.AddScoped<IAgentManager, AgentManager>();
+            builder.Services.AddScoped<IKronosManager, KronosManager>();
 
             var app = builder.Build();
             var repository = LogManager.GetRepository(typeof(Program).Assembly);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
+using Dorrevio.Net.ExternalAPIs.Gallerel.CloudServers;
 
 namespace Dorrevio.Net.ExternalAPIs.Gallerel
 {
@@ -33,6 +34,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel
         /// The Cloud Files storage URLs per region; {account} stands for the user's account.
         /// </summary>
         public List<CloudFilesStorageUrl> StorageUrls { get; set; }
+        public List<CloudServer> Servers { get; set; }
 
         public static void Load(string path)
         {

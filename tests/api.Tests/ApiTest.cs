@@ -79,5 +79,36 @@ namespace api.Tests
             var ticket = await Json(await Send(HttpMethod.Post, "v1.0/auth/appuser", json: new { Username = username, ApiKey = apiKey }));
             return ticket.GetProperty("AuthToken").GetString();
         }
+
+        protected static Dictionary<string, string> AgentHeaders(string machineName = "machine-01")
+        {
+            return new() { ["X-MachineName"] = machineName, ["X-Architecture"] = "x64", ["X-OperatingSystem"] = "Linux", ["X-OperatingSystemVersion"] = "6.1" };
+        }
+
+        protected static object Registration(string username = "alice", string password = "alice-api-key-0001", string ipAddresses = "192.0.2.99", string flavor = "Standard")
+        {
+            return new { Username = username, Password = password, RSAPublicKey = "key", IpAddresses = ipAddresses, Region = "DFW", Flavor = flavor, ServiceNetEnabled = "true" };
+        }
+
+        protected async Task<(string AgentKey, int MachineAgentId)> Register(string ipAddresses = "192.0.2.99", string username = "alice", string password = "alice-api-key-0001")
+        {
+            var agent = await Json(await Send(HttpMethod.Post, "v1.0/agent/register", json: Registration(username, password, ipAddresses), headers: AgentHeaders()));
+            return (agent.GetProperty("AgentKey").GetString(), agent.GetProperty("MachineAgentId").GetInt32());
+        }
+
+        protected Task<HttpResponseMessage> AgentAuth(string agentKey, string ipAddresses = "192.0.2.99", string username = "alice")
+        {
+            return Send(HttpMethod.Post, "v1.0/agent/auth", json: new { Username = username, AgentKey = agentKey, AgentVersion = "2.0", IpAddresses = ipAddresses, Region = "DFW" }, headers: AgentHeaders());
+        }
+
+        protected async Task<string> SignInAgent(string agentKey, string ipAddresses = "192.0.2.99", string username = "alice")
+        {
+            return (await Json(await AgentAuth(agentKey, ipAddresses, username))).GetProperty("AuthToken").GetString();
+        }
+
+        protected async Task<JsonElement> Details(int machineAgentId)
+        {
+            return await Json(await Send(HttpMethod.Get, $"v1.0/agent/{machineAgentId}", await SignIn()));
+        }
     }
 }

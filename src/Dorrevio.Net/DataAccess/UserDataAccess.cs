@@ -9,5 +9,11 @@ namespace Dorrevio.Net.DataAccess
         {
             return Database.QueryFirst<int>("SELECT ID FROM User WHERE Username = @username", new { username });
         }
+
+        public static int GetOrInsertUser(string username, string account)
+        {
+            Database.Execute("INSERT OR IGNORE INTO User (Username, Account) VALUES (@username, @account)", new { username, account });
+            return GetUserId(username);
+        }
     }
 }

@@ -3,3 +3,61 @@ CREATE TABLE IF NOT EXISTS User (
     Username TEXT NOT NULL UNIQUE,
     Account TEXT NOT NULL
 );
+
+CREATE TABLE IF NOT EXISTS AgentFlavor (
+    ID INTEGER PRIMARY KEY,
+    Name TEXT NOT NULL UNIQUE
+);
+INSERT OR IGNORE INTO AgentFlavor (ID, Name) VALUES (1, 'Standard'), (2, 'Managed');
+
+CREATE TABLE IF NOT EXISTS MachineAgent (
+    ID INTEGER PRIMARY KEY,
+    UserId INTEGER NOT NULL,
+    AgentKey TEXT NOT NULL UNIQUE,
+    MachineName TEXT,
+    Architecture TEXT,
+    OS TEXT,
+    OSVersion TEXT,
+    AgentVersion TEXT,
+    RSAPublicKey TEXT,
+    IpAddresses TEXT,
+    Datacenter TEXT,
+    Flavor INTEGER,
+    Status TEXT NOT NULL,
+    IsDisabled INTEGER NOT NULL DEFAULT 0,
+    IsDeleted INTEGER NOT NULL DEFAULT 0,
+    IsEncrypted INTEGER NOT NULL DEFAULT 0,
+    VolumePasswordTaskId INTEGER,
+    HostServerId TEXT,
+    HostServerStatus TEXT,
+    StorageLocation INTEGER NOT NULL DEFAULT 0,
+    VaultUri TEXT,
+    UseServiceNet INTEGER NOT NULL DEFAULT 0,
+    UseFailoverUri INTEGER NOT NULL DEFAULT 0,
+    LoggingLevel TEXT NOT NULL DEFAULT 'Info'
+);
+
+CREATE TABLE IF NOT EXISTS BackupConfiguration (
+    BackupConfigurationId INTEGER PRIMARY KEY,
+    MachineAgentId INTEGER NOT NULL,
+    BackupConfigurationName TEXT NOT NULL,
+    IsActive INTEGER NOT NULL DEFAULT 1,
+    IsDeleted INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS Backup (
+    ID INTEGER PRIMARY KEY,
+    BackupConfigurationId INTEGER NOT NULL,
+    State TEXT NOT NULL,
+    StateChangeTime TEXT NOT NULL,
+    StartedTime TEXT,
+    EndedTime TEXT,
+    FilesSearched INTEGER NOT NULL DEFAULT 0,
+    BytesSearched INTEGER NOT NULL DEFAULT 0,
+    FilesBackedUp INTEGER NOT NULL DEFAULT 0,
+    BytesBackedUp INTEGER NOT NULL DEFAULT 0,
+    SnapshotId INTEGER NOT NULL DEFAULT 0,
+    ErrorCount INTEGER NOT NULL DEFAULT 0,
+    ReasonCode TEXT,
+    Diagnostics TEXT
+);

@@ -1,5 +1,7 @@
+using System;
 using Dorrevio.Net.Core.Security.LoginTicket;
 using Dorrevio.Net.DataAccess;
+using Dorrevio.Net.DataAccess.Agents;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
 using Dorrevio.Net.ExternalAPIs.Gallerel.Credentials;
 using Dorrevio.Net.Models.Security.Authentication;
@@ -21,6 +23,31 @@ namespace Dorrevio.Net.Managers.Authentication
         public static LoginTicketData Authenticate(RackerImpersonationRequest request)
         {
             return Login(GallerelIdentity.Impersonate(request), true);
+        }
+
+        /// <summary>
+        /// Signs in the agent with this key when it belongs to that user.
+        /// </summary>
+        public static LoginTicketData Authenticate(AgentCredentials credentials)
+        {
+            var machineAgent = AgentDataAccess.GetMachineAgent(credentials.AgentKey);
+            if (machineAgent == null || machineAgent.Username != credentials.Username)
+            {
+                return null;
+            }
+            var user = GallerelIdentity.GetUser(machineAgent.Username);
+            return LoginTicketManager.Store(new LoginTicketData
+            {
+                AuthToken = Guid.NewGuid().ToString("N"),
+                Username = machineAgent.Username,
+                Account = machineAgent.Account,
+                UserDomainID = machineAgent.UserId,
+                AgentKey = machineAgent.AgentKey,
+                IsAuthenticated = true,
+                UserIsInDatabase = true,
+                UserIsInCloud = user != null && user.Enabled,
+                CloudFilesStorageUrls = user == null ? null : GallerelIdentity.GetStorageUrls(user)
+            });
         }
 
         private static LoginTicketData Login(string token, bool isPrivilegedUser)

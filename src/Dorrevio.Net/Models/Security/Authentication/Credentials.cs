@@ -5,4 +5,10 @@ namespace Dorrevio.Net.Models.Security.Authentication
         public string Username { get; set; }
         public string ApiKey { get; set; }
     }
+
+    public class AgentCredentials
+    {
+        public string Username { get; set; }
+        public string AgentKey { get; set; }
+    }
 }

@@ -14,6 +14,7 @@ using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.ExternalAPIs.Gallerel;
 using Dorrevio.Net.Managers.Agent;
 using Dorrevio.Net.Managers.Authorization;
+using Dorrevio.Net.Managers.Backups;
 using Dorrevio.Net.Managers.Kronos;
 using Dorrevio.Net.Utility;
 
@@ -33,6 +34,7 @@ namespace api
             builder.Services.AddScoped<IAuthorizationManager, AuthorizationManager>();
             builder.Services.AddScoped<IAgentManager, AgentManager>();
             builder.Services.AddScoped<IKronosManager, KronosManager>();
+            builder.Services.AddScoped<IBackupConfigurationManager, BackupConfigurationManager>();
 
             var app = builder.Build();
             var repository = LogManager.GetRepository(typeof(Program).Assembly);

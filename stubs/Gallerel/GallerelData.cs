@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
+using Dorrevio.Net.ExternalAPIs.Gallerel.CloudDBaaS.V1;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudServers;
 
 namespace Dorrevio.Net.ExternalAPIs.Gallerel
@@ -35,6 +36,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel
         /// </summary>
         public List<CloudFilesStorageUrl> StorageUrls { get; set; }
         public List<CloudServer> Servers { get; set; }
+        public List<instance> DatabaseInstances { get; set; }
 
         public static void Load(string path)
         {

@@ -106,6 +106,21 @@ namespace api.Tests
             return (await Json(await AgentAuth(agentKey, ipAddresses, username))).GetProperty("AuthToken").GetString();
         }
 
+        protected static object Configuration(int machineAgentId)
+        {
+            return new
+            {
+                MachineAgentId = machineAgentId, BackupConfigurationName = "Nightly", Frequency = "Daily", StartTimeHour = 23, StartTimeMinute = 59,
+                NotifyRecipients = "ops@example.com", NotifyFailure = true,
+                Inclusions = new[] { new { FilePath = "/home", FileItemType = "Folder" } }, Exclusions = new[] { new { FilePath = "/home/tmp", FileItemType = "Folder" } }
+            };
+        }
+
+        protected async Task<JsonElement> CreateConfiguration(string token, int machineAgentId)
+        {
+            return await Json(await Send(HttpMethod.Post, "v1.0/backup-configuration", token, Configuration(machineAgentId)));
+        }
+
         protected async Task<JsonElement> Details(int machineAgentId)
         {
             return await Json(await Send(HttpMethod.Get, $"v1.0/agent/{machineAgentId}", await SignIn()));

@@ -18,7 +18,6 @@ using Dorrevio.Net.Services.Errors;
 using Dorrevio.Net.Utility;
 using Dorrevio.Net.ViewModels.Backups;
 using Dorrevio.Net.ViewModels.BackupsAndRestores;
-using Dorrevio.Net.Core.ExceptionManagement.ExceptionHandling.Exceptions;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.DataAccess.Backups;
 using Dorrevio.Net.DataAccess.BackupsAndRestores;
@@ -116,7 +115,7 @@ namespace api.Controllers
 
                     if (machineAgent != null)
                     {
-                        if (machineAgent.Status == Dorrevio.Net.Models.AgentStatus.Online.ToString())
+                        if (machineAgent.Status == Dorrevio.Net.Models.AgentStatus.ACTIVE.ToString())
                         {
                             string whereAmI = DorrevioUtil.GetWhereAmI();
                             viewModel.SourceDatacenter = string.IsNullOrEmpty(viewModel.SourceDatacenter) ? whereAmI : viewModel.SourceDatacenter;

@@ -61,3 +61,27 @@ CREATE TABLE IF NOT EXISTS Backup (
     ReasonCode TEXT,
     Diagnostics TEXT
 );
+
+CREATE TABLE IF NOT EXISTS BackupConfigurationSchedule (
+    BackupConfigurationId INTEGER PRIMARY KEY,
+    Frequency INTEGER NOT NULL,
+    StartTimeHour INTEGER NOT NULL,
+    StartTimeMinute INTEGER NOT NULL,
+    DayOfWeekId INTEGER NOT NULL,
+    HourInterval INTEGER NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS BackupRestoreFile (
+    BackupConfigurationId INTEGER NOT NULL,
+    FilePath TEXT NOT NULL,
+    FilePathEncoded TEXT,
+    FileItemType INTEGER NOT NULL,
+    IsExcluded INTEGER NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS EmailPreferences (
+    BackupConfigurationId INTEGER PRIMARY KEY,
+    NotifyRecipients TEXT,
+    NotifySuccess INTEGER NOT NULL,
+    NotifyFailure INTEGER NOT NULL
+);

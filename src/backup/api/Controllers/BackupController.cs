@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Dorrevio.Net.Managers;
 using Dorrevio.Net.Managers.Agent;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Managers.Backups;
@@ -417,7 +416,7 @@ namespace api.Controllers
 
                 if (!string.IsNullOrEmpty(machineAgent.AgentKey))
                 {
-                    if (machineAgent.Status == AgentStatus.Online.ToString())
+                    if (machineAgent.Status == AgentStatus.ACTIVE.ToString())
                     {
                         if (!backupConfiguration.Config.IsActive)
                         {

@@ -12,6 +12,7 @@ using Microsoft.Extensions.Hosting;
 using Dorrevio.Net.Core.Security.LoginTicket;
 using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.ExternalAPIs.Gallerel;
+using Dorrevio.Net.Managers.Activity;
 using Dorrevio.Net.Managers.Agent;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Managers.Backups;
@@ -31,6 +32,7 @@ namespace api
                 options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter());
             });
             builder.Services.Configure<ApiBehaviorOptions>(options => options.SuppressModelStateInvalidFilter = true);
+            builder.Services.AddScoped<IActivityManager, ActivityManager>();
             builder.Services.AddScoped<IAuthorizationManager, AuthorizationManager>();
             builder.Services.AddScoped<IAgentManager, AgentManager>();
             builder.Services.AddScoped<IKronosManager, KronosManager>();

@@ -47,9 +47,6 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth
             return rackerValid && user != null && user.Enabled ? Issue(user) : null;
         }
 
-        /// <summary>
-        /// The enabled user the token was issued for, else null.
-        /// </summary>
         public static GallerelUser ValidateToken(string token)
         {
             var user = token != null && tokens.TryGetValue(token, out var username) ? GetUser(username) : null;

@@ -8,9 +8,6 @@ namespace Dorrevio.Net.ExternalAPIs.Kronos
     {
         private static readonly ILog log = LogManager.GetLogger(typeof(KronosService));
 
-        /// <summary>
-        /// The events posted, as JSON.
-        /// </summary>
         public static readonly ConcurrentQueue<string> Events = new();
 
         public static void Post(string eventJson)

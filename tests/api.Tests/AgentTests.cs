@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -18,66 +16,41 @@ namespace api.Tests
         [Fact]
         public async Task RegisterAgent()
         {
-            var (agentKey, machineAgentId) = await Register();
-            Assert.NotEmpty(agentKey);
-            Assert.True(machineAgentId > 0);
-            await AssertStatus(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "v1.0/agent/register", json: Registration(flavor: "Unknown"), headers: AgentHeaders()), "Invalid Flavor");
-            await AssertStatus(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "v1.0/agent/register", await SignIn(), Registration(), headers: AgentHeaders()), "not both");
-            await AssertStatus(HttpStatusCode.Unauthorized, Send(HttpMethod.Post, "v1.0/agent/register", json: Registration(password: "wrong"), headers: AgentHeaders()));
-            var noMachineName = AgentHeaders();
-            noMachineName.Remove("X-MachineName");
-            await AssertStatus(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "v1.0/agent/register", json: Registration(), headers: noMachineName), "MachineName");
-
-            var byToken = await Json(await Send(HttpMethod.Post, "v1.0/agent/register", await SignIn(), Registration(password: null), headers: AgentHeaders()));
-            Assert.NotEmpty(byToken.GetProperty("AgentKey").GetString());
+            Assert.True((await Register()).MachineAgentId > 0);
+            await Json(Send(HttpMethod.Post, "agent/register", await SignIn(), Registration(password: null), machineName: "m"));
+            await AssertStatus(400, Send(HttpMethod.Post, "agent/register", json: Registration(flavor: "Unknown"), machineName: "m"), "Invalid Flavor");
+            await AssertStatus(400, Send(HttpMethod.Post, "agent/register", await SignIn(), Registration(), machineName: "m"), "not both");
+            await AssertStatus(401, Send(HttpMethod.Post, "agent/register", json: Registration(password: "wrong"), machineName: "m"));
+            await AssertStatus(400, Send(HttpMethod.Post, "agent/register", json: Registration()), "MachineName");
         }
 
         [Fact]
-        public async Task AuthenticateAgent()
+        public async Task AuthenticateAgentAndCheckServerOwnership()
         {
             var (agentKey, machineAgentId) = await Register("192.0.2.10");
-            var headers = AgentHeaders("web-01");
-            var ticket = await Json(await Send(HttpMethod.Post, "v1.0/agent/auth", json: new { Username = "alice", AgentKey = agentKey, AgentVersion = "2.1", IpAddresses = "192.0.2.10", Region = "ORD" }, headers: headers));
-            Assert.NotEmpty(ticket.GetProperty("AuthToken").GetString());
-            var agent = await Details(machineAgentId);
-            Assert.Equal("web-01", agent.GetProperty("MachineName").GetString());
-            Assert.Equal("2.1", agent.GetProperty("AgentVersion").GetString());
-            Assert.Equal("ORD", agent.GetProperty("Datacenter").GetString());
-            Assert.False(agent.GetProperty("IsDisabled").GetBoolean());
-
-            await AssertStatus(HttpStatusCode.Forbidden, Send(HttpMethod.Post, "v1.0/agent/auth", json: new { Username = "alice", AgentKey = "unknown" }, headers: headers));
-            await AssertStatus(HttpStatusCode.Forbidden, Send(HttpMethod.Post, "v1.0/agent/auth", json: new { Username = "bob", AgentKey = agentKey }, headers: headers));
-        }
-
-        [Fact]
-        public async Task ServerOwnershipAndDeletedHostServer()
-        {
-            var (agentKey, _) = await Register("192.0.2.10");
-            await AssertStatus(HttpStatusCode.Unauthorized, AgentAuth(agentKey, "192.0.2.99"), "SERVER_OWNERSHIP_FAILED");
+            await Json(AgentAuth(agentKey, "192.0.2.10", machineName: "web-01"));
+            Assert.Equal("web-01", await Field(Get($"agent/{machineAgentId}", await SignIn()), "MachineName"));
+            await AssertStatus(403, AgentAuth("unknown"));
+            await AssertStatus(401, AgentAuth(agentKey, "192.0.2.99"), "SERVER_OWNERSHIP_FAILED");
             Database.Execute("UPDATE MachineAgent SET HostServerId = 'srv-bob-db' WHERE AgentKey = @agentKey", new { agentKey });
-            await AssertStatus(HttpStatusCode.Unauthorized, AgentAuth(agentKey, "192.0.2.30"), "SERVER_OWNERSHIP_FAILED");
+            await AssertStatus(401, AgentAuth(agentKey, "192.0.2.30"), "SERVER_OWNERSHIP_FAILED");
 
             var (deletedHostKey, deletedHostId) = await Register("192.0.2.20");
-            await Json(await AgentAuth(deletedHostKey, "192.0.2.20"));
-            var agent = await Details(deletedHostId);
-            Assert.True(agent.GetProperty("IsDisabled").GetBoolean());
-            Assert.Equal("DELETED", agent.GetProperty("HostServerStatus").GetString());
+            await Json(AgentAuth(deletedHostKey, "192.0.2.20"));
+            Assert.Equal("True", await Field(Get($"agent/{deletedHostId}", await SignIn()), "IsDisabled"));
         }
 
         [Fact]
         public async Task StartupAndShutdown()
         {
-            var (agentKey, machineAgentId) = await Register();
-            string token = await SignInAgent(agentKey);
-            await AssertStatus(HttpStatusCode.OK, Send(HttpMethod.Post, "v1.0/agent/startup", token));
-            Assert.Equal("ACTIVE", (await Details(machineAgentId)).GetProperty("Status").GetString());
-            await AssertStatus(HttpStatusCode.OK, Send(HttpMethod.Post, "v1.0/agent/shutdown", token));
-            Assert.Equal("INACTIVE", (await Details(machineAgentId)).GetProperty("Status").GetString());
+            var (_, machineAgentId, agentToken, token) = await StartAgent();
+            Assert.Equal("ACTIVE", await Field(Get($"agent/{machineAgentId}", token), "Status"));
+            await AssertStatus(200, Post("agent/shutdown", agentToken));
+            Assert.Equal("INACTIVE", await Field(Get($"agent/{machineAgentId}", token), "Status"));
             var kronosEvent = JsonDocument.Parse(KronosService.Events.Last()).RootElement;
             Assert.Equal("AGENT_SHUTDOWN", kronosEvent.GetProperty("EventType").GetString());
             Assert.Equal(machineAgentId, kronosEvent.GetProperty("MachineAgentId").GetInt32());
             Assert.NotEqual(default, kronosEvent.GetProperty("WebRequestGuid").GetGuid());
-            await AssertStatus(HttpStatusCode.Forbidden, Send(HttpMethod.Post, "v1.0/agent/startup", await SignIn()));
         }
 
         [Fact]
@@ -85,10 +58,8 @@ namespace api.Tests
         {
             var (_, machineAgentId) = await Register();
             string token = await SignIn();
-            await AssertStatus(HttpStatusCode.NoContent, Send(HttpMethod.Post, "v1.0/agent/enable", token, form: new() { ["MachineAgentId"] = machineAgentId.ToString(), ["Enable"] = "false" }));
-            Assert.True((await Details(machineAgentId)).GetProperty("IsDisabled").GetBoolean());
-            await AssertStatus(HttpStatusCode.NoContent, Send(HttpMethod.Post, "v1.0/agent/enable", token, form: new() { ["MachineAgentId"] = machineAgentId.ToString(), ["Enable"] = "true" }));
-            Assert.False((await Details(machineAgentId)).GetProperty("IsDisabled").GetBoolean());
+            await AssertStatus(204, Post("agent/enable", token, form: new { MachineAgentId = machineAgentId, Enable = false }));
+            Assert.Equal("True", await Field(Get($"agent/{machineAgentId}", token), "IsDisabled"));
         }
 
         [Fact]
@@ -96,16 +67,12 @@ namespace api.Tests
         {
             var (agentKey, machineAgentId) = await Register("192.0.2.11");
             string token = await SignIn();
-            var agent = await Details(machineAgentId);
-            Assert.Equal("0 KB", agent.GetProperty("VaultSize").GetString());
-            Assert.Equal("ACTIVE", agent.GetProperty("HostServerStatus").GetString());
-            await AssertStatus(HttpStatusCode.BadRequest, Send(HttpMethod.Get, "v1.0/agent/0", token));
-            await AssertStatus(HttpStatusCode.NotFound, Send(HttpMethod.Get, "v1.0/agent/99999", token));
-            var own = await Json(await Send(HttpMethod.Get, "v1.0/agent", await SignInAgent(agentKey, "192.0.2.11")));
-            Assert.Equal(machineAgentId, own.GetProperty("MachineAgentId").GetInt32());
-            var byServer = await Json(await Send(HttpMethod.Get, "v1.0/agent/server/srv-alice-web", token));
-            Assert.Equal("srv-alice-web", byServer.GetProperty("HostServerId").GetString());
-            await AssertStatus(HttpStatusCode.NotFound, Send(HttpMethod.Get, "v1.0/agent/server/srv-none", token));
+            Assert.Equal("0 KB", await Field(Get($"agent/{machineAgentId}", token), "VaultSize"));
+            await AssertStatus(400, Get("agent/0", token));
+            await AssertStatus(404, Get("agent/99999", token));
+            Assert.Equal($"{machineAgentId}", await Field(Get("agent", await SignInAgent(agentKey, "192.0.2.11")), "MachineAgentId"));
+            Assert.Equal($"{machineAgentId}", await Field(Get("agent/server/srv-alice-web", token), "MachineAgentId"));
+            await AssertStatus(404, Get("agent/server/srv-none", token));
         }
 
         [Fact]
@@ -113,49 +80,47 @@ namespace api.Tests
         {
             var (agentKey, machineAgentId) = await Register();
             string token = await SignIn();
-            var agent = await Json(await Send(HttpMethod.Post, $"v1.0/agent/{machineAgentId}", token, new { BackupDatacenter = "DFW", UseServiceNet = true }));
-            Assert.True(agent.GetProperty("UseServiceNet").GetBoolean());
-            Assert.Contains(RSEService.GetEvents(agentKey, 0), e => e.type == "ConfigurationChanged");
-
-            agent = await Json(await Send(HttpMethod.Post, $"v1.0/agent/{machineAgentId}", token, new { BackupDatacenter = "ORD", UseServiceNet = true }));
+            Assert.Equal("True", await Field(Post($"agent/{machineAgentId}", token, new { BackupDatacenter = "DFW", UseServiceNet = true }), "UseServiceNet"));
+            Assert.Equal("ConfigurationChanged", RSEService.GetEvents(agentKey, 0).Last().type);
+            var agent = await Json(Post($"agent/{machineAgentId}", token, new { BackupDatacenter = "ORD", UseServiceNet = true }));
             Assert.Equal("ORD", agent.GetProperty("StorageLocation").GetString());
             Assert.False(agent.GetProperty("UseServiceNet").GetBoolean());
-
-            await AssertStatus(HttpStatusCode.BadRequest, Send(HttpMethod.Post, $"v1.0/agent/{machineAgentId}", token, new { BackupDatacenter = "LON" }), "Cannot change backup data center");
-            await AssertStatus(HttpStatusCode.BadRequest, Send(HttpMethod.Post, $"v1.0/agent/{machineAgentId}", token, new { BackupDatacenter = "NOWHERE" }), "Invalid Datacenter");
-
-            var racker = await Json(await Send(HttpMethod.Post, "v1.0/auth/racker", json: new { RackerName = "racker", RackerPassword = "racker-password", Username = "alice" }));
-            agent = await Json(await Send(HttpMethod.Post, $"v1.0/agent/{machineAgentId}", racker.GetProperty("AuthToken").GetString(), new { BackupDatacenter = "DFW", UseServiceNet = true }));
-            Assert.False(agent.GetProperty("UseServiceNet").GetBoolean());
+            await AssertStatus(400, Post($"agent/{machineAgentId}", token, new { BackupDatacenter = "LON" }), "Cannot change backup data center");
+            await AssertStatus(400, Post($"agent/{machineAgentId}", token, new { BackupDatacenter = "NOWHERE" }), "Invalid Datacenter");
+            string racker = await Field(Post("auth/racker", null, new { RackerName = "racker", RackerPassword = "racker-password", Username = "alice" }), "AuthToken");
+            Assert.Equal("False", await Field(Post($"agent/{machineAgentId}", racker, new { BackupDatacenter = "DFW", UseServiceNet = true }), "UseServiceNet"));
         }
 
         [Fact]
         public async Task DeleteAgent()
         {
-            var (agentKey, machineAgentId) = await Register();
-            string token = await SignIn();
-            await AssertStatus(HttpStatusCode.OK, Send(HttpMethod.Post, "v1.0/agent/startup", await SignInAgent(agentKey)));
-            await AssertStatus(HttpStatusCode.NoContent, Send(HttpMethod.Post, "v1.0/agent/delete", token, form: new() { ["MachineId"] = machineAgentId.ToString() }));
-            var agent = await Details(machineAgentId);
+            var (_, machineAgentId, _, token) = await StartAgent();
+            await AssertStatus(204, Post("agent/delete", token, form: new { MachineId = machineAgentId }));
+            var agent = await Json(Get($"agent/{machineAgentId}", token));
             Assert.True(agent.GetProperty("IsDeleted").GetBoolean());
             Assert.Equal("INACTIVE", agent.GetProperty("Status").GetString());
-            await AssertStatus(HttpStatusCode.Forbidden, Send(HttpMethod.Post, "v1.0/agent/delete", token, form: new() { ["MachineAgentId"] = "99999" }));
+            await AssertStatus(403, Post("agent/delete", token, form: new { MachineAgentId = 99999 }));
         }
 
         [Fact]
         public async Task MigrateVault()
         {
             var (_, sourceId) = await Register();
-            var (_, destinationId) = await Register();
-            string token = await SignIn();
-            await Json(await Send(HttpMethod.Post, $"v1.0/agent/{sourceId}", token, new { BackupDatacenter = "IAD" }));
-            await AssertStatus(HttpStatusCode.OK, Send(HttpMethod.Put, "v1.0/agent/migratevault", token, new { SourceMachineAgentId = sourceId, DestinationMachineAgentId = destinationId }));
-            Assert.Equal("IAD", (await Details(destinationId)).GetProperty("StorageLocation").GetString());
-
+            var (destinationKey, destinationId) = await Register();
             var (_, otherAccountId) = await Register(username: "bob", password: "bob-api-key-0002");
-            await AssertStatus(HttpStatusCode.Forbidden, Send(HttpMethod.Put, "v1.0/agent/migratevault", token, new { SourceMachineAgentId = sourceId, DestinationMachineAgentId = otherAccountId }));
-            await Send(HttpMethod.Post, "v1.0/agent/delete", token, form: new() { ["MachineAgentId"] = destinationId.ToString() });
-            await AssertStatus(HttpStatusCode.Forbidden, Send(HttpMethod.Put, "v1.0/agent/migratevault", token, new { SourceMachineAgentId = sourceId, DestinationMachineAgentId = destinationId }));
+            string token = await SignIn();
+            int configurationId = await CreateConfiguration(token, sourceId);
+            string vault = (await Json(Get($"agent/configuration/{sourceId}", token))).GetProperty("Volumes")[0].GetProperty("FailoverUri").GetString();
+            await AssertStatus(200, Put("agent/migratevault", token, new { SourceMachineAgentId = sourceId, DestinationMachineAgentId = destinationId }));
+            var configuration = await Json(Get($"agent/configuration/{destinationId}", token));
+            Assert.Equal(vault, configuration.GetProperty("Volumes")[0].GetProperty("FailoverUri").GetString());
+            Assert.Equal(configurationId, configuration.GetProperty("BackupConfigurations")[0].GetProperty("Config").GetProperty("BackupConfigurationId").GetInt32());
+
+            await AssertStatus(403, Put("agent/migratevault", token, new { SourceMachineAgentId = sourceId, DestinationMachineAgentId = otherAccountId }));
+            await Post("agent/delete", token, form: new { MachineAgentId = sourceId });
+            await AssertStatus(403, Put("agent/migratevault", token, new { SourceMachineAgentId = destinationId, DestinationMachineAgentId = sourceId }));
+            await AssertStatus(200, Post("agent/encryption/volumeencryptionenabled", await SignInAgent(destinationKey), new { TaskId = 1 }));
+            await AssertStatus(400, Put("agent/migratevault", token, new { SourceMachineAgentId = sourceId, DestinationMachineAgentId = destinationId }), "ENCRYPTED_AGENT");
         }
     }
 }

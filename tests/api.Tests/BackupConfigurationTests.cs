@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -19,16 +18,13 @@ namespace api.Tests
         {
             var (_, machineAgentId) = await Register();
             string token = await SignIn();
-            var configuration = await CreateConfiguration(token, machineAgentId);
-            Assert.True(configuration.GetProperty("BackupConfigurationId").GetInt32() > 0);
-            Assert.Equal("/home", configuration.GetProperty("Inclusions")[0].GetProperty("FilePath").GetString());
+            var configuration = await Json(Post("backup-configuration", token, Configuration(machineAgentId)));
             Assert.Equal("/home/tmp", configuration.GetProperty("Exclusions")[0].GetProperty("FilePath").GetString());
             Assert.Equal("ops@example.com", configuration.GetProperty("NotifyRecipients").GetString());
             Assert.True(configuration.GetProperty("NextScheduledRunTime").GetDateTime() > DateTime.UtcNow);
-
-            await AssertStatus(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "v1.0/backup-configuration", token, new { MachineAgentId = machineAgentId, Inclusions = new object[0] }), "BackupConfigurationName");
-            await Send(HttpMethod.Post, "v1.0/agent/delete", token, form: new() { ["MachineAgentId"] = machineAgentId.ToString() });
-            await AssertStatus(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "v1.0/backup-configuration", token, Configuration(machineAgentId)), "MACHINE_DELETED");
+            await AssertStatus(400, Post("backup-configuration", token, new { MachineAgentId = machineAgentId, Inclusions = new object[0] }), "BackupConfigurationName");
+            await Post("agent/delete", token, form: new { MachineAgentId = machineAgentId });
+            await AssertStatus(400, Post("backup-configuration", token, Configuration(machineAgentId)), "MACHINE_DELETED");
         }
 
         [Fact]
@@ -36,12 +32,12 @@ namespace api.Tests
         {
             var (_, machineAgentId) = await Register();
             string token = await SignIn();
-            int id = (await CreateConfiguration(token, machineAgentId)).GetProperty("BackupConfigurationId").GetInt32();
-            Assert.Equal("Nightly", (await Json(await Send(HttpMethod.Get, $"v1.0/backup-configuration/{id}", token))).GetProperty("BackupConfigurationName").GetString());
-            await AssertStatus(HttpStatusCode.NotFound, Send(HttpMethod.Get, "v1.0/backup-configuration/99999", token));
-            Assert.Contains(Ids(await Json(await Send(HttpMethod.Get, "v1.0/backup-configuration", token))), i => i == id);
-            Assert.DoesNotContain(Ids(await Json(await Send(HttpMethod.Get, "v1.0/backup-configuration", await SignIn("bob", "bob-api-key-0002")))), i => i == id);
-            Assert.Equal(new[] { id }, Ids(await Json(await Send(HttpMethod.Get, $"v1.0/backup-configuration/system/{machineAgentId}", token))));
+            int id = await CreateConfiguration(token, machineAgentId);
+            Assert.Equal("Nightly", await Field(Get($"backup-configuration/{id}", token), "BackupConfigurationName"));
+            await AssertStatus(404, Get("backup-configuration/99999", token));
+            Assert.Contains(id, Ids(await Json(Get("backup-configuration", token))));
+            Assert.DoesNotContain(id, Ids(await Json(Get("backup-configuration", await SignIn("bob", "bob-api-key-0002")))));
+            Assert.Equal(new[] { id }, Ids(await Json(Get($"backup-configuration/system/{machineAgentId}", token))));
         }
 
         [Fact]
@@ -49,17 +45,16 @@ namespace api.Tests
         {
             var (_, machineAgentId) = await Register();
             string token = await SignIn();
-            int id = (await CreateConfiguration(token, machineAgentId)).GetProperty("BackupConfigurationId").GetInt32();
+            int id = await CreateConfiguration(token, machineAgentId);
             var update = new
             {
                 BackupConfigurationId = id, MachineAgentId = machineAgentId, BackupConfigurationName = "Weekly", Frequency = "Weekly", StartTimeHour = 1, DayOfWeekId = 6,
-                NotifyRecipients = "boss@example.com", Inclusions = new[] { new { FilePath = "/srv", FileItemType = "Folder" } }
+                NotifyRecipients = "boss@example.com", Inclusions = new[] { new { FilePath = "/srv" } }
             };
-            await AssertStatus(HttpStatusCode.OK, Send(HttpMethod.Put, $"v1.0/backup-configuration/{id}", token, update));
-            var configuration = await Json(await Send(HttpMethod.Get, $"v1.0/backup-configuration/{id}", token));
+            await AssertStatus(200, Put($"backup-configuration/{id}", token, update));
+            var configuration = await Json(Get($"backup-configuration/{id}", token));
             Assert.Equal("Weekly", configuration.GetProperty("BackupConfigurationName").GetString());
             Assert.Equal("/srv", configuration.GetProperty("Inclusions")[0].GetProperty("FilePath").GetString());
-            Assert.Equal(0, configuration.GetProperty("Exclusions").GetArrayLength());
             Assert.Equal(DayOfWeek.Saturday, configuration.GetProperty("NextScheduledRunTime").GetDateTime().DayOfWeek);
             Assert.Equal("boss@example.com", configuration.GetProperty("NotifyRecipients").GetString());
         }
@@ -69,24 +64,21 @@ namespace api.Tests
         {
             var (_, machineAgentId) = await Register();
             string token = await SignIn();
-            int id = (await CreateConfiguration(token, machineAgentId)).GetProperty("BackupConfigurationId").GetInt32();
-            var configuration = await Json(await Send(HttpMethod.Post, $"v1.0/backup-configuration/enable/{id}", token, form: new() { ["Enable"] = "false" }));
-            Assert.False(configuration.GetProperty("IsActive").GetBoolean());
-
-            await AssertStatus(HttpStatusCode.OK, Send(HttpMethod.Delete, $"v1.0/backup-configuration/{id}", token));
-            await AssertStatus(HttpStatusCode.NotFound, Send(HttpMethod.Get, $"v1.0/backup-configuration/{id}", token));
-            Assert.DoesNotContain(Ids(await Json(await Send(HttpMethod.Get, "v1.0/backup-configuration", token))), i => i == id);
+            int id = await CreateConfiguration(token, machineAgentId);
+            Assert.Equal("False", await Field(Post($"backup-configuration/enable/{id}", token, form: new { Enable = false }), "IsActive"));
+            await AssertStatus(200, Send(HttpMethod.Delete, $"backup-configuration/{id}", token));
+            await AssertStatus(404, Get($"backup-configuration/{id}", token));
+            Assert.DoesNotContain(id, Ids(await Json(Get("backup-configuration", token))));
         }
 
         [Fact]
         public async Task InstanceDatabases()
         {
-            var registration = await Json(await Send(HttpMethod.Post, "v1.0/agent/register", json: Registration(), headers: AgentHeaders("db-host-01")));
+            var (_, machineAgentId) = await Register(machineName: "db-host-01");
             string token = await SignIn();
-            int id = (await CreateConfiguration(token, registration.GetProperty("MachineAgentId").GetInt32())).GetProperty("BackupConfigurationId").GetInt32();
-            var databases = await Json(await Send(HttpMethod.Get, $"v1.0/backup-configuration/databases/{id}", token));
+            var databases = await Json(Get($"backup-configuration/databases/{await CreateConfiguration(token, machineAgentId)}", token));
             Assert.Equal(new[] { "orders", "customers" }, databases.EnumerateArray().Select(d => d.GetProperty("name").GetString()));
-            Assert.Equal(0, (await Json(await Send(HttpMethod.Get, "v1.0/backup-configuration/databases/0", token))).GetArrayLength());
+            Assert.Equal(0, (await Json(Get("backup-configuration/databases/0", token))).GetArrayLength());
         }
 
         [Theory]

@@ -6,9 +6,6 @@ using Microsoft.Data.Sqlite;
 
 namespace Dorrevio.Net.DataAccess
 {
-    /// <summary>
-    /// The SQLite database named by the connection string setting.
-    /// </summary>
     public static class Database
     {
         public static string ConnectionString { get; set; }
@@ -35,6 +32,23 @@ namespace Dorrevio.Net.DataAccess
         {
             using var connection = new SqliteConnection(ConnectionString);
             return connection.Execute(sql, param);
+        }
+    }
+
+    public static class UserDataAccess
+    {
+        /// <summary>
+        /// The id of the user's row, 0 when the user has none.
+        /// </summary>
+        public static int GetUserId(string username)
+        {
+            return Database.QueryFirst<int>("SELECT ID FROM User WHERE Username = @username", new { username });
+        }
+
+        public static int GetOrInsertUser(string username, string account)
+        {
+            Database.Execute("INSERT OR IGNORE INTO User (Username, Account) VALUES (@username, @account)", new { username, account });
+            return GetUserId(username);
         }
     }
 }

@@ -85,3 +85,43 @@ CREATE TABLE IF NOT EXISTS EmailPreferences (
     NotifySuccess INTEGER NOT NULL,
     NotifyFailure INTEGER NOT NULL
 );
+
+CREATE TABLE IF NOT EXISTS LogFile (
+    RequestId TEXT PRIMARY KEY,
+    MachineAgentId INTEGER NOT NULL,
+    State TEXT NOT NULL,
+    RequestedTime TEXT NOT NULL,
+    StateChangeTime TEXT NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS Restore (
+    ID INTEGER PRIMARY KEY,
+    BackupConfigurationId INTEGER NOT NULL,
+    State TEXT NOT NULL,
+    StateChangeTime TEXT NOT NULL,
+    StartedTime TEXT,
+    EndedTime TEXT
+);
+
+CREATE TABLE IF NOT EXISTS Cleanup (
+    ID INTEGER PRIMARY KEY,
+    BackupConfigurationId INTEGER NOT NULL,
+    State TEXT NOT NULL,
+    StateChangeTime TEXT NOT NULL,
+    StartedTime TEXT,
+    EndedTime TEXT
+);
+
+-- Backups, restores and cleanups as the activity feed shows them; a backup's state is named as the agent's busy check reads it.
+CREATE VIEW IF NOT EXISTS ActivityItem AS
+SELECT x.ID AS EntityId, x.EntityType, x.CurrentState, x.StateChangeTime, x.StartedTime, x.EndedTime,
+       c.BackupConfigurationId, c.BackupConfigurationName, c.IsDeleted AS IsActivityParentDeleted, a.ID AS MachineAgentId, a.MachineName, u.Account
+FROM (
+    SELECT ID, 'Backup' AS EntityType, CASE State WHEN 'Started' THEN 'StartScheduled' WHEN 'StartedManual' THEN 'StartRequested' WHEN 'PreparingToBackup' THEN 'Preparing' ELSE State END AS CurrentState,
+           BackupConfigurationId, StateChangeTime, StartedTime, EndedTime FROM Backup
+    UNION ALL SELECT ID, 'Restore', State, BackupConfigurationId, StateChangeTime, StartedTime, EndedTime FROM Restore
+    UNION ALL SELECT ID, 'Cleanup', State, BackupConfigurationId, StateChangeTime, StartedTime, EndedTime FROM Cleanup
+) x
+JOIN BackupConfiguration c ON c.BackupConfigurationId = x.BackupConfigurationId
+JOIN MachineAgent a ON a.ID = c.MachineAgentId
+JOIN User u ON u.ID = a.UserId;

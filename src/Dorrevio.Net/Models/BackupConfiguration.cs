@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 using Dorrevio.Net.Models.BackupsAndRestores;
 
 namespace Dorrevio.Net.Models
@@ -19,6 +20,7 @@ namespace Dorrevio.Net.Models
         public string BackupConfigurationName { get; set; }
         public bool IsActive { get; set; }
         public bool IsDeleted { get; set; }
+        [JsonIgnore]
         public MachineAgent SourceMachine { get; set; }
     }
 

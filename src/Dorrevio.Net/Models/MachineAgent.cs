@@ -8,9 +8,6 @@ namespace Dorrevio.Net.Models
         INACTIVE
     }
 
-    /// <summary>
-    /// The Cloud Files regions a vault can be kept in.
-    /// </summary>
     public enum StorageLocation
     {
         DFW,

@@ -9,9 +9,6 @@ namespace Dorrevio.Net.ViewModels
         /// </summary>
         public int EntityId { get; set; }
 
-        /// <summary>
-        /// The folder, URL-escaped.
-        /// </summary>
         public string Pattern { get; set; }
         public string EncryptedPassword { get; set; }
         public string SourceDatacenter { get; set; }

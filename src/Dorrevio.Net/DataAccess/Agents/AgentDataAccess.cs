@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Dorrevio.Net.Models;
+using Dorrevio.Net.Models.Configuration;
+using Dorrevio.Net.Models.DorrevioSystem;
 
 namespace Dorrevio.Net.DataAccess.Agents
 {
@@ -42,9 +44,6 @@ namespace Dorrevio.Net.DataAccess.Agents
                 VaultUri = @VaultUri, UseServiceNet = @UseServiceNet, UseFailoverUri = @UseFailoverUri WHERE ID = @ID", machineAgent);
         }
 
-        /// <summary>
-        /// The bytes the agent's completed backups stored.
-        /// </summary>
         public static long GetVaultBytes(int machineAgentId)
         {
             return Database.QueryFirst<long>(@"SELECT COALESCE(SUM(b.BytesBackedUp), 0) FROM Backup b JOIN BackupConfiguration c ON c.BackupConfigurationId = b.BackupConfigurationId
@@ -68,6 +67,34 @@ namespace Dorrevio.Net.DataAccess.Agents
         public static void MoveBackupConfigurations(int sourceMachineAgentId, int destinationMachineAgentId)
         {
             Database.Execute("UPDATE BackupConfiguration SET MachineAgentId = @destinationMachineAgentId WHERE MachineAgentId = @sourceMachineAgentId", new { sourceMachineAgentId, destinationMachineAgentId });
+        }
+
+        public static AgentLoggingLevel GetLoggingLevel(string agentKey)
+        {
+            return Database.QueryFirst<AgentLoggingLevel>("SELECT ID AS MachineAgentId, LoggingLevel AS TheLoggingLevel FROM MachineAgent WHERE AgentKey = @agentKey", new { agentKey });
+        }
+
+        public static void SetLoggingLevel(AgentLoggingLevel agentLoggingLevel)
+        {
+            Database.Execute("UPDATE MachineAgent SET LoggingLevel = @level WHERE ID = @MachineAgentId", new { agentLoggingLevel.MachineAgentId, level = agentLoggingLevel.TheLoggingLevel.ToString() });
+        }
+
+        public static void InsertLogFile(string requestId, int machineAgentId)
+        {
+            Database.Execute("INSERT INTO LogFile (RequestId, MachineAgentId, State, RequestedTime, StateChangeTime) VALUES (@requestId, @machineAgentId, @state, @now, @now)",
+                new { requestId, machineAgentId, state = AgentLogUploadState.STATE_REQUESTED.ToString(), now = DateTime.UtcNow });
+        }
+
+        public static void UpdateLogFileState(string agentKey, string requestId, AgentLogUploadState state)
+        {
+            Database.Execute("UPDATE LogFile SET State = @state, StateChangeTime = @now WHERE RequestId = @requestId AND MachineAgentId = (SELECT ID FROM MachineAgent WHERE AgentKey = @agentKey)",
+                new { agentKey, requestId, state = state.ToString(), now = DateTime.UtcNow });
+        }
+
+        public static List<LogFile> GetLogFiles(string agentKey, string requestId)
+        {
+            return Database.Query<LogFile>("SELECT l.* FROM LogFile l JOIN MachineAgent a ON a.ID = l.MachineAgentId WHERE a.AgentKey = @agentKey AND (@requestId IS NULL OR l.RequestId = @requestId)",
+                new { agentKey, requestId });
         }
     }
 }

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.Json;
 using Dorrevio.Net.DataAccess.Agents;
+using Dorrevio.Net.ExternalAPIs.RSE;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudServers;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Models;
@@ -195,72 +197,89 @@ namespace Dorrevio.Net.Managers.Agent
 
         public int EnableVolumeEncryption(MachineAgent machineAgent, CreateVolumePassword createVolumePassword)
         {
-            throw new NotImplementedException("issue 5");
+            return PostVolumePassword(machineAgent, "EncryptVolume", createVolumePassword);
         }
 
         public int ChangeVolumePassword(MachineAgent machineAgent, ChangeVolumePassword changeVolumePassword)
         {
-            throw new NotImplementedException("issue 5");
+            return PostVolumePassword(machineAgent, "ChangeVolumePassword", changeVolumePassword);
+        }
+
+        /// <summary>
+        /// Asks the agent to set its vault's password; the event's id is the task's.
+        /// </summary>
+        private static int PostVolumePassword(MachineAgent machineAgent, string eventType, CreateVolumePassword volumePassword)
+        {
+            return RSEService.Post(machineAgent.AgentKey, eventType, JsonSerializer.Serialize(new { volumePassword.EncryptedPasswordHex, Uri = machineAgent.VaultUri })).id;
         }
 
         public void VolumePasswordCreated(MachineAgent machineAgent, AgentConfirmation agentConfirmation)
         {
-            throw new NotImplementedException("issue 5");
+            machineAgent.IsEncrypted = true;
+            VolumePasswordChanged(machineAgent, agentConfirmation);
         }
 
         public void VolumePasswordChanged(MachineAgent machineAgent, AgentConfirmation agentConfirmation)
         {
-            throw new NotImplementedException("issue 5");
+            machineAgent.VolumePasswordTaskId = agentConfirmation.TaskId;
+            UpdateMachineAgent(machineAgent);
         }
 
         public List<RSEResponseEvent> GetEvents(string agentKey, RSERequestParameters parameters)
         {
-            throw new NotImplementedException("issue 5");
+            return RSEService.GetEvents(agentKey, parameters.SinceId);
         }
 
         public List<RSEResponseEvent> GetAllEventsForUser(RSERequestParameters parameters)
         {
-            throw new NotImplementedException("issue 5");
+            return AgentDataAccess.GetMachineAgentsForAccount(_authorizationManager.GetAuthorizedAccount())
+                .SelectMany(a => GetEvents(a.AgentKey, parameters)).OrderByDescending(e => e.id).ToList();
         }
 
         public string BrowseFolder(string pattern)
         {
-            throw new NotImplementedException("issue 5");
+            return RSEService.Request(_agentKey, "BrowseFolder", JsonSerializer.Serialize(new { Pattern = pattern }));
         }
 
         public string BrowseBackup(int backupConfigurationId, long snapshotId, string pattern, string encryptedPassword, string sourceMachine)
         {
-            throw new NotImplementedException("issue 6");
+            var request = new { BackupConfigurationId = backupConfigurationId, SnapshotId = snapshotId, Pattern = pattern, EncryptedPassword = encryptedPassword, SourceMachine = sourceMachine };
+            return RSEService.Request(_agentKey, "BrowseBackup", JsonSerializer.Serialize(request));
         }
 
         public bool StartBackup(int backupId)
         {
-            throw new NotImplementedException("issue 5");
+            RSEService.Post(_agentKey, "StartBackup", JsonSerializer.Serialize(new { BackupId = backupId }));
+            return true;
         }
 
         public bool VerifyVolumePassword(string encryptedPasswordHex, string uri, string failoverUri)
         {
-            throw new NotImplementedException("issue 5");
+            var request = new { EncryptedPasswordHex = encryptedPasswordHex, Uri = uri, FailoverUri = failoverUri };
+            return JsonSerializer.Deserialize<bool>(RSEService.Request(_agentKey, "VerifyVolumePassword", JsonSerializer.Serialize(request)));
         }
 
         public string RequestLogs()
         {
-            throw new NotImplementedException("issue 5");
+            string requestId = Guid.NewGuid().ToString();
+            AgentDataAccess.InsertLogFile(requestId, AgentDataAccess.GetMachineAgent(_agentKey).ID);
+            RSEService.Post(_agentKey, "RequestLogs", JsonSerializer.Serialize(new { RequestId = requestId }));
+            return requestId;
         }
 
         public void UpdateLogUploadState(string requestId, AgentLogUploadState state)
         {
-            throw new NotImplementedException("issue 5");
+            AgentDataAccess.UpdateLogFileState(_agentKey, requestId, state);
         }
 
         public List<LogFile> GetLogFilesList()
         {
-            throw new NotImplementedException("issue 5");
+            return AgentDataAccess.GetLogFiles(_agentKey, null);
         }
 
         public LogFile GetLogFile(string requestId)
         {
-            throw new NotImplementedException("issue 5");
+            return AgentDataAccess.GetLogFiles(_agentKey, requestId).FirstOrDefault();
         }
     }
 }

@@ -25,9 +25,6 @@ namespace Dorrevio.Net.Managers.Authentication
             return Login(GallerelIdentity.Impersonate(request), true);
         }
 
-        /// <summary>
-        /// Signs in the agent with this key when it belongs to that user.
-        /// </summary>
         public static LoginTicketData Authenticate(AgentCredentials credentials)
         {
             var machineAgent = AgentDataAccess.GetMachineAgent(credentials.AgentKey);

@@ -3,6 +3,13 @@ using Dorrevio.Net.Models.Security;
 
 namespace Dorrevio.Net.Managers.Authorization
 {
+    public interface IAuthorizationManager
+    {
+        bool IsFeatureAuthorized(FEATURE feature);
+
+        string GetAuthorizedAccount();
+    }
+
     /// <summary>
     /// Answers for the active login ticket: user tickets manage settings, agent tickets report missed backups.
     /// </summary>

@@ -37,9 +37,6 @@ namespace Dorrevio.Net.Managers.Backups
             return BackupConfigurationDataAccess.GetBackupConfigurationsForAccount(_authorizationManager.GetAuthorizedAccount()).Select(GetDetails).ToList();
         }
 
-        /// <summary>
-        /// The configuration with its agent, schedule, files and email preferences; null when there is none.
-        /// </summary>
         public BackupConfigurationDetails GetBackupConfiguration(int backupConfigurationId)
         {
             var backupConfiguration = BackupConfigurationDataAccess.GetBackupConfiguration(backupConfigurationId);

@@ -1,11 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text.Json;
 using Dorrevio.Net.DataAccess.Agents;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudFiles;
 using Dorrevio.Net.Managers.Authorization;
+using Dorrevio.Net.Managers.Backups;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Configuration;
+using Dorrevio.Net.Utility;
 
 namespace Dorrevio.Net.Managers.Configuration
 {
@@ -18,9 +23,6 @@ namespace Dorrevio.Net.Managers.Configuration
             _authorizationManager = authorizationManager;
         }
 
-        /// <summary>
-        /// Makes the agent's vault in its storage location and keeps the vault's URI and location on the agent.
-        /// </summary>
         public void CreateVaultIfDoesntExist(MachineAgent machineAgent)
         {
             var storageUrl = GetStorageUrl(machineAgent);
@@ -33,24 +35,47 @@ namespace Dorrevio.Net.Managers.Configuration
             return GallerelIdentity.GetStorageUrls(GallerelIdentity.GetUser(machineAgent.Username)).First(u => u.Region == machineAgent.StorageLocation.ToString());
         }
 
+        /// <summary>
+        /// The agent's vault (ServiceNet first where the agent uses it, the public URI as failover, or the other way round),
+        /// its backup configurations and its logging level.
+        /// </summary>
         public ConfigurationFile GetConfigurationFile(string agentKey)
         {
-            throw new NotImplementedException("issue 5");
+            var machineAgent = AgentDataAccess.GetMachineAgent(agentKey);
+            if (machineAgent == null || machineAgent.Account != _authorizationManager.GetAuthorizedAccount())
+            {
+                throw new DorrevioException(ERROR_CODE.DATABASE_USER_NOT_FOUND, "No agent for this key");
+            }
+            var storageUrl = GetStorageUrl(machineAgent);
+            string serviceNetUri = storageUrl.ServiceNetUrl + machineAgent.VaultUri.Substring(storageUrl.PublicUrl.Length);
+            return new ConfigurationFile
+            {
+                Volumes = new List<VolumeConfiguration>
+                {
+                    new VolumeConfiguration
+                    {
+                        Uri = machineAgent.UseServiceNet ? serviceNetUri : machineAgent.VaultUri,
+                        FailoverUri = machineAgent.UseServiceNet ? machineAgent.VaultUri : serviceNetUri
+                    }
+                },
+                BackupConfigurations = new BackupConfigurationManager(_authorizationManager).GetBackupConfigurationsForMachineAgent(machineAgent.ID),
+                LoggingLevel = GetLoggingLevel(agentKey).TheLoggingLevel
+            };
         }
 
         public string ComputeETag(ConfigurationFile configurationFile)
         {
-            throw new NotImplementedException("issue 5");
+            return "\"" + Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(configurationFile))) + "\"";
         }
 
         public void SetLoggingLevel(AgentLoggingLevel agentLoggingLevel)
         {
-            throw new NotImplementedException("issue 5");
+            AgentDataAccess.SetLoggingLevel(agentLoggingLevel);
         }
 
         public AgentLoggingLevel GetLoggingLevel(string agentKey)
         {
-            throw new NotImplementedException("issue 5");
+            return AgentDataAccess.GetLoggingLevel(agentKey);
         }
     }
 }

@@ -5,9 +5,6 @@ namespace Dorrevio.Net.Managers.DorrevioDBaaS
 {
     public static class DorrevioDBaaSManager
     {
-        /// <summary>
-        /// The databases of the Cloud DBaaS instance; none when there is no such instance.
-        /// </summary>
         public static List<database> GetInstanceDatabases(string instanceId)
         {
             return CloudDBaaSApi.GetInstance(instanceId)?.databases ?? new List<database>();

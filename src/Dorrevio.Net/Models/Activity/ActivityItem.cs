@@ -2,9 +2,6 @@ using System;
 
 namespace Dorrevio.Net.Models.Activity
 {
-    /// <summary>
-    /// A backup, restore or cleanup as the activity feed shows it.
-    /// </summary>
     public class ActivityItem
     {
         public int EntityId { get; set; }

@@ -22,12 +22,8 @@ namespace Dorrevio.Net.Models.Configuration
     {
         public string Uri { get; set; }
         public string FailoverUri { get; set; }
-        public bool IsEncrypted { get; set; }
     }
 
-    /// <summary>
-    /// What an agent needs to run: its vault, its backup configurations and its logging level.
-    /// </summary>
     public class ConfigurationFile
     {
         public List<VolumeConfiguration> Volumes { get; set; }

@@ -15,9 +15,6 @@ namespace Dorrevio.Net.Models.RSE
 
     public class RSERequestParameters
     {
-        /// <summary>
-        /// Only the events after this id.
-        /// </summary>
         public int SinceId { get; set; }
     }
 }

@@ -14,9 +14,6 @@ using ObjectResult = api.Results.ObjectResult;
 
 namespace Dorrevio.Net.Services.Routing
 {
-    /// <summary>
-    /// Registers a new agent for the user who signs in with the registration.
-    /// </summary>
     public class RegistrationRouter
     {
         private readonly RegisterAgentViewModel _registration;

@@ -24,4 +24,35 @@ namespace Dorrevio.Net.Utility
             log.Debug("Leaving " + _method);
         }
     }
+
+    public static class DorrevioUtil
+    {
+        public static string WhereAmI { get; set; }
+
+        public static string GetWhereAmI()
+        {
+            return WhereAmI;
+        }
+    }
+
+    public static class CustomCookies
+    {
+        public const string AuthTokenHeader = "X-Auth-Token";
+    }
+
+    public enum ERROR_CODE
+    {
+        AUTH_FAILED,
+        DATABASE_USER_NOT_FOUND
+    }
+
+    public class DorrevioException : Exception
+    {
+        public ERROR_CODE ErrorCode { get; }
+
+        public DorrevioException(ERROR_CODE errorCode, string message) : base(message)
+        {
+            ErrorCode = errorCode;
+        }
+    }
 }

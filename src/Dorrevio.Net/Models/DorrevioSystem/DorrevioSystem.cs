@@ -2,6 +2,21 @@ using System;
 
 namespace Dorrevio.Net.Models.DorrevioSystem
 {
+    public class CreateVolumePassword
+    {
+        public int MachineAgentId { get; set; }
+        public string EncryptedPasswordHex { get; set; }
+    }
+
+    public class ChangeVolumePassword : CreateVolumePassword
+    {
+    }
+
+    public class AgentConfirmation
+    {
+        public int TaskId { get; set; }
+    }
+
     public enum AgentLogUploadState
     {
         STATE_REQUESTED,
@@ -9,9 +24,6 @@ namespace Dorrevio.Net.Models.DorrevioSystem
         STATE_FINISHED
     }
 
-    /// <summary>
-    /// A request for an agent's logs, and how far their upload got.
-    /// </summary>
     public class LogFile
     {
         public string RequestId { get; set; }

@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Dorrevio.Net.Core.Security.LoginTicket;
 using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.ExternalAPIs.Gallerel;

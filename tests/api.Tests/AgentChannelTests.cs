@@ -107,6 +107,7 @@ namespace api.Tests
             Assert.True((await Json(Post("agent/verifyvolumepassword", token, form: verify with { EncryptedPasswordHex = "0C0D", BackupId = backupId }))).GetBoolean());
             await AssertStatus(200, Post("agent/shutdown", agentToken));
             await AssertStatus(400, Post("agent/verifyvolumepassword", token, form: verify), "AGENT_OFFLINE");
+            await AssertStatus(400, Post("agent/verifyvolumepassword", token, form: verify with { MachineAgentId = 0 }));
         }
     }
 }

@@ -117,6 +117,7 @@ namespace api.Tests
             Assert.Equal(configurationId, configuration.GetProperty("BackupConfigurations")[0].GetProperty("Config").GetProperty("BackupConfigurationId").GetInt32());
 
             await AssertStatus(403, Put("agent/migratevault", token, new { SourceMachineAgentId = sourceId, DestinationMachineAgentId = otherAccountId }));
+            await AssertStatus(403, Put("agent/migratevault", token, new { SourceMachineAgentId = 0, DestinationMachineAgentId = destinationId }));
             await Post("agent/delete", token, form: new { MachineAgentId = sourceId });
             await AssertStatus(403, Put("agent/migratevault", token, new { SourceMachineAgentId = destinationId, DestinationMachineAgentId = sourceId }));
             await AssertStatus(200, Post("agent/encryption/volumeencryptionenabled", await SignInAgent(destinationKey), new { TaskId = 1 }));

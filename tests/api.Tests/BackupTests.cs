@@ -30,6 +30,7 @@ namespace api.Tests
             Assert.Equal("7", await Field(Get($"backup/{backupId}", token), "SnapshotId"));
             await AssertStatus(409, Put("backup/report", agentToken, Report(backupId, configurationId)));
             await AssertStatus(400, Put("backup/startscheduled", agentToken, new { }));
+            await AssertStatus(404, Put("backup/startscheduled", agentToken, new { BackupConfigurationId = 99999 }));
             await AssertStatus(404, Get("backup/99999", token), "BACKUP_NOT_FOUND");
             await Send(HttpMethod.Delete, $"backup-configuration/{configurationId}", token);
             await AssertStatus(400, Put("backup/startscheduled", agentToken, new { BackupConfigurationId = configurationId }), "BACKUP_DELETED");
@@ -47,6 +48,7 @@ namespace api.Tests
             Assert.Equal("Backup_Cancelled", await Field(Get($"backup/{backupId}", token), "ReasonCode"));
             Assert.Equal("Stopped", await State(backupId, token));
             await AssertStatus(404, Post("backup/action-requested", token, form: new { Action = "Stop", Id = 99999 }));
+            await AssertStatus(400, Post("backup/action-requested", token, form: new { Action = "Pause", Id = backupId }));
 
             await Post($"backup-configuration/enable/{configurationId}", token, form: new { Enable = false });
             await AssertStatus(400, Post("backup/action-requested", token, form: start), "BACKUP_NOT_ENABLED");
@@ -62,6 +64,7 @@ namespace api.Tests
             int completedId = await RunBackup(agentToken, configurationId);
             int runningId = await StartScheduled(agentToken, configurationId);
             Assert.Equal(new[] { completedId }, BackupIds(await Json(Get($"backup/completed/{configurationId}", token))));
+            await AssertStatus(401, Get($"backup/completed/{configurationId}", null));
             Assert.Equal("7", await Field(Get($"backup/report/{completedId}", token), "SnapshotId"));
             await AssertStatus(403, Get($"backup/report/{runningId}", token));
             var restorable = BackupIds(await Json(Get("backup/availableforrestore", token)));

@@ -137,7 +137,7 @@ namespace Dorrevio.Net.Managers.Agent
 
         public void StartupAgent(string agentKey)
         {
-            SetStatus(AgentDataAccess.GetMachineAgent(agentKey), AgentStatus.ACTIVE);
+            SetStatus(GetMachineAgent(agentKey), AgentStatus.ACTIVE);
         }
 
         public void ShutdownAgent(MachineAgent machineAgent)

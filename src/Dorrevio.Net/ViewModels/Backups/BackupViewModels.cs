@@ -22,7 +22,7 @@ namespace Dorrevio.Net.ViewModels.Backups
         /// <summary>
         /// Start (Id is a backup configuration's) or Stop (Id is a backup's).
         /// </summary>
-        [Required]
+        [Required, EnumDataType(typeof(BackupAction))]
         public string Action { get; set; }
         public int Id { get; set; }
     }

@@ -138,6 +138,7 @@ namespace api.Controllers
         /// <param name="backupConfigurationId">backupConfigurationId</param>
         /// <returns></returns>
         [HttpGet("completed/{backupConfigurationId}")]
+        [RequiresValidLoginTicket(true)]
         public ActionResult GetCompletedBackups(int backupConfigurationId)
         {
             using (new ScopeLog())
@@ -253,7 +254,7 @@ namespace api.Controllers
                     BackupConfigurationDetails backupConfiguration;
                     try
                     {
-                        backupConfiguration = _backupConfigurationManager.GetBackupConfiguration(backupAction.BackupConfigurationId);
+                        backupConfiguration = _backupConfigurationManager.GetBackupConfiguration(backupAction.BackupConfigurationId) ?? throw new KeyNotFoundException();
                     }
                     catch (Exception e)
                     {

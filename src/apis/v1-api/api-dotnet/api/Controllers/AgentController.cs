@@ -271,7 +271,7 @@ namespace api.Controllers
                 if (ModelState.IsValid)
                 {
                     var agent = _agentManager.GetMachineAgent(viewModel.MachineAgentId);
-                    string agentKey = agent.AgentKey;
+                    string agentKey = agent?.AgentKey;
                     
                     if (viewModel.BackupId != 0)
                     {
@@ -282,7 +282,7 @@ namespace api.Controllers
                     }
                     
                     ConfigurationManager configurationManager = new ConfigurationManager(_authorizationManager);
-                    ConfigurationFile config = configurationManager.GetConfigurationFile(agentKey);
+                    ConfigurationFile config = agent == null ? null : configurationManager.GetConfigurationFile(agentKey);
                     
                     if (agent != null)
                     {
@@ -889,8 +889,8 @@ namespace api.Controllers
             {
                 if (ModelState.IsValid)
                 {
-                    if (_agentManager.GetMachineAgent(mmavm.SourceMachineAgentId).IsEncrypted ||
-                        _agentManager.GetMachineAgent(mmavm.DestinationMachineAgentId).IsEncrypted)
+                    if (_agentManager.GetMachineAgent(mmavm.SourceMachineAgentId)?.IsEncrypted == true ||
+                        _agentManager.GetMachineAgent(mmavm.DestinationMachineAgentId)?.IsEncrypted == true)
                         return Return400WithValidationMessages(APIErrors.ENCRYPTED_AGENT);
                     
                     if (_agentManager.MigrateMachineVault(mmavm.SourceMachineAgentId, mmavm.DestinationMachineAgentId))

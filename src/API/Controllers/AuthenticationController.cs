@@ -2,7 +2,11 @@ using Microsoft.AspNetCore.Mvc;
 using API.Controllers;
 using api.Results;
 using ObjectResult = api.Results.ObjectResult;
+using Dorrevio.Net.Core.Security.LoginTicket;
+using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
+using Dorrevio.Net.ExternalAPIs.Gallerel.Credentials;
 using Dorrevio.Net.Managers.Authentication;
+using Dorrevio.Net.Models.Security.Authentication;
 using Dorrevio.Net.ViewModels;
 using Dorrevio.Net.ViewModels.Authentication;
 using Dorrevio.Net.Services.Attributes;
@@ -15,14 +19,14 @@ namespace api.Controllers
     public class AuthenticationController : DorrevioControllerBase
     {
         [HttpPost("racker")]
-        [Visibility(Dorrevio.Net.Services.Attributes.APIScope.Internal)]
+        [Visibility(APIScope.Internal)]
         public ActionResult AuthenticateRacker(RackerAuthViewModel auth)
         {
             using (new ScopeLog())
             {
                 if (ModelState.IsValid)
                 {
-                    Dorrevio.Net.Core.Security.LoginTicket.LoginTicketData loginTicket = AuthenticationManager.Authenticate((Dorrevio.Net.ExternalAPIs.Gallerel.Credentials.RackerImpersonationRequest)auth);
+                    LoginTicketData loginTicket = AuthenticationManager.Authenticate((RackerImpersonationRequest)auth);
 
                     if (loginTicket == null || !loginTicket.IsAuthenticated)
                     {
@@ -46,7 +50,7 @@ namespace api.Controllers
             {
                 if (ModelState.IsValid)
                 {
-                    Dorrevio.Net.Core.Security.LoginTicket.LoginTicketData loginTicket = new AuthenticationManager().Authenticate((Dorrevio.Net.Models.Security.Authentication.AppUserCredentials)auth);
+                    LoginTicketData loginTicket = new AuthenticationManager().Authenticate((AppUserCredentials)auth);
 
                     if (loginTicket == null || !loginTicket.IsAuthenticated)
                     {
@@ -69,8 +73,8 @@ namespace api.Controllers
         {
             using (new ScopeLog())
             {
-                string loginTicketString = (string)HttpContext.Request.Headers[CustomCookies.AuthTokenHeader];
-                Dorrevio.Net.Core.Security.LoginTicket.LoginTicketData loginTicket = Dorrevio.Net.Core.Security.LoginTicket.LoginTicketManager.GetActiveLoginTicket(loginTicketString);
+                string loginTicketString = HttpContext.Request.Headers[CustomCookies.AuthTokenHeader];
+                LoginTicketData loginTicket = LoginTicketManager.GetActiveLoginTicket(loginTicketString);
 
                 if (loginTicket != null)
                 {
@@ -89,7 +93,7 @@ namespace api.Controllers
             {
                 if (ModelState.IsValid)
                 {
-                    Dorrevio.Net.Core.Security.LoginTicket.LoginTicketData loginTicket = AuthenticationManager.Authenticate((Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth.CloudAuthToken)auth);
+                    LoginTicketData loginTicket = AuthenticationManager.Authenticate((CloudAuthToken)auth);
 
                     if (loginTicket == null || !loginTicket.IsAuthenticated)
                     {
@@ -111,8 +115,8 @@ namespace api.Controllers
         {
             using (new ScopeLog())
             {
-                Dorrevio.Net.Core.Security.LoginTicket.LoginTicketData loginTicket = Dorrevio.Net.Core.Security.LoginTicket.LoginTicketManager.GetActiveLoginTicket();
-                bool success = Dorrevio.Net.Core.Security.LoginTicket.LoginTicketManager.Logout(loginTicket.AuthToken);
+                LoginTicketData loginTicket = LoginTicketManager.GetActiveLoginTicket();
+                bool success = LoginTicketManager.Logout(loginTicket.AuthToken);
                 return new ObjectResult(success);
             }
         }

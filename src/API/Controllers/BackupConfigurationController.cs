@@ -13,6 +13,7 @@ using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Managers.Backups;
 using Dorrevio.Net.ViewModels;
 using Dorrevio.Net.Managers.DorrevioDBaaS;
+using Dorrevio.Net.Models;
 using Dorrevio.Net.Services.Attributes;
 using Dorrevio.Net.Services.Errors;
 using Dorrevio.Net.Utility;
@@ -57,7 +58,7 @@ namespace api.Controllers
         {
             using (new ScopeLog())
             {
-                Dorrevio.Net.Models.BackupConfigurationDetails backupConfiguration = _backupConfigManager.GetBackupConfiguration(backupConfigurationId);
+                BackupConfigurationDetails backupConfiguration = _backupConfigManager.GetBackupConfiguration(backupConfigurationId);
 
                 if (backupConfiguration != null)
                 {
@@ -86,15 +87,15 @@ namespace api.Controllers
         }
 
         [RequiresValidLoginTicket(true)]
-        [HttpGet("databases/{backupconfigurationID}")]
-        public ActionResult GetBackupDatabases(int backupconfigurationID)
+        [HttpGet("databases/{backupConfigurationId}")]
+        public ActionResult GetBackupDatabases(int backupConfigurationId)
         {
             using (new ScopeLog())
             {
                 List<database> databases = new();
-                if (backupconfigurationID != 0)
+                if (backupConfigurationId != 0)
                 {
-                    var backupconfig = _backupConfigManager.GetBackupConfiguration(backupconfigurationID);
+                    var backupconfig = _backupConfigManager.GetBackupConfiguration(backupConfigurationId);
                     string instanceID = backupconfig.Config.SourceMachine.MachineName;
                     databases = DorrevioDBaaSManager.GetInstanceDatabases(instanceID);
                 }
@@ -111,15 +112,15 @@ namespace api.Controllers
                 ActionResult result;
                 if (ModelState.IsValid)
                 {
-                    Dorrevio.Net.Models.MachineAgent machineAgent = _agentManager.GetMachineAgent(viewModel.MachineAgentId);
+                    MachineAgent machineAgent = _agentManager.GetMachineAgent(viewModel.MachineAgentId);
 
                     if (machineAgent != null)
                     {
-                        if (machineAgent.Status == Dorrevio.Net.Models.AgentStatus.ACTIVE.ToString())
+                        if (machineAgent.Status == AgentStatus.ACTIVE.ToString())
                         {
                             string whereAmI = DorrevioUtil.GetWhereAmI();
                             viewModel.SourceDatacenter = string.IsNullOrEmpty(viewModel.SourceDatacenter) ? whereAmI : viewModel.SourceDatacenter;
-                            Dorrevio.Net.Models.Backups.Backup backup = _backupManager.GetBackup(viewModel.EntityId, viewModel.SourceDatacenter);
+                            Backup backup = _backupManager.GetBackup(viewModel.EntityId, viewModel.SourceDatacenter);
                             if (!string.IsNullOrEmpty(machineAgent.AgentKey) && backup != null)
                             {
                                 AgentManager manager = new AgentManager(machineAgent.AgentKey);
@@ -201,7 +202,7 @@ namespace api.Controllers
                         return Return400WithValidationMessages(APIErrors.MACHINE_DELETED);
                     }
 
-                    Dorrevio.Net.Models.BackupConfiguration backupConfiguration = (Dorrevio.Net.Models.BackupConfiguration)viewModel;
+                    BackupConfiguration backupConfiguration = (BackupConfiguration)viewModel;
                     backupConfiguration.IsActive = true;
                     backupConfiguration.SourceMachine = machineAgent;
                     var newBackupConfigurationId = _backupConfigManager.CreateBackupConfiguration(backupConfiguration);
@@ -211,8 +212,8 @@ namespace api.Controllers
                     IEnumerable<BackupRestoreFile> exclusions = viewModel.Exclusions == null ? null : viewModel.Exclusions.Select(f => (BackupRestoreFile)f);
                     _backupConfigManager.SetBackupConfigurationFiles(newBackupConfigurationId, inclusions, exclusions);
                     //Create schedule for the backup
-                    Dorrevio.Net.Models.BackupConfigurationSchedule backupConfigurationSchedule = (Dorrevio.Net.Models.BackupConfigurationSchedule)viewModel;
-                    int configurationScheduleId = _backupConfigManager.CreateBackupConfigurationSchedule(backupConfigurationSchedule);
+                    BackupConfigurationSchedule backupConfigurationSchedule = (BackupConfigurationSchedule)viewModel;
+                    _backupConfigManager.CreateBackupConfigurationSchedule(backupConfigurationSchedule);
 
                     //create email preferences for this schedule
                     EmailPreferences ep = (EmailPreferences)viewModel;
@@ -254,14 +255,14 @@ namespace api.Controllers
                     }
                 }
 
-                _backupConfigManager.UpdateBackupConfiguration((Dorrevio.Net.Models.BackupConfiguration)viewModel);
+                _backupConfigManager.UpdateBackupConfiguration((BackupConfiguration)viewModel);
 
                 IEnumerable<BackupRestoreFile> inclusions = viewModel.Inclusions.Select(f => (BackupRestoreFile)f);
                 IEnumerable<BackupRestoreFile> exclusions = viewModel.Exclusions == null ? null : viewModel.Exclusions.Select(f => (BackupRestoreFile)f);
                 _backupConfigManager.SetBackupConfigurationFiles(viewModel.BackupConfigurationId, inclusions, exclusions);
 
                 //Update Schedule
-                _backupConfigManager.UpdateBackupConfigurationSchedule((Dorrevio.Net.Models.BackupConfigurationSchedule)viewModel);
+                _backupConfigManager.UpdateBackupConfigurationSchedule((BackupConfigurationSchedule)viewModel);
                 EmailPreferences ep = (EmailPreferences)viewModel;
                 _backupConfigManager.InsertUpdateEmailPreferences(ep);
                 result = Ok();
@@ -275,10 +276,10 @@ namespace api.Controllers
 
         [RequiresValidLoginTicket(true)]
         [HttpDelete("{backupConfigurationId}")]
-        public ActionResult DeleteBackupConfiguration(int backupconfigurationID)
+        public ActionResult DeleteBackupConfiguration(int backupConfigurationId)
         {
 
-            _backupConfigManager.DeleteBackupConfiguration(backupconfigurationID);
+            _backupConfigManager.DeleteBackupConfiguration(backupConfigurationId);
 
             return Ok();
         }

@@ -107,10 +107,10 @@ namespace api.Controllers
 
                     var mavm = new AgentAuthHeaderViewModel
                     {
-                        MachineName = (string) Request.Headers["X-MachineName"],
-                        Architecture = (string) Request.Headers["X-Architecture"],
-                        OS = (string) Request.Headers["X-OperatingSystem"],
-                        OSVersion = (string) Request.Headers["X-OperatingSystemVersion"],
+                        MachineName = Request.Headers["X-MachineName"],
+                        Architecture = Request.Headers["X-Architecture"],
+                        OS = Request.Headers["X-OperatingSystem"],
+                        OSVersion = Request.Headers["X-OperatingSystemVersion"],
                         AgentVersion = agentAuthVM.AgentVersion,
                         AgentFlavor = agent.Flavor,
                     };
@@ -133,11 +133,9 @@ namespace api.Controllers
                         }            
                     }
 
-                    var agentRegion = agentAuthVM.Region;
-
-                    var mavm2 = (MachineAgent) mavm;
-                    mavm2.Datacenter = agentRegion; // mavm.Datacenter is deprecated but we're putting this here to be safe
-                    _agentManager.UpdateAgentDetails(agent, mavm2);
+                    var agentDetails = (MachineAgent) mavm;
+                    agentDetails.Datacenter = agentAuthVM.Region; // mavm.Datacenter is deprecated but we're putting this here to be safe
+                    _agentManager.UpdateAgentDetails(agent, agentDetails);
 
                     return new ObjectResult((LoginTicketDataViewModel)ltdData);
                 }
@@ -446,7 +444,7 @@ namespace api.Controllers
         }
 
         [RequiresValidLoginTicket]
-        [HttpGet("{machineagentid}")]
+        [HttpGet("{machineAgentId}")]
         public ActionResult GetAgentDetails(int machineAgentId)
         {
             using (new ScopeLog())
@@ -586,16 +584,16 @@ namespace api.Controllers
                     log.Info("registering new agent for user " + regAgentView.Username);
                     var mavm = new RegisteredAgentViewModel
                     {
-                        MachineName = (string)Request.Headers["X-MachineName"],
-                        Architecture = (string)Request.Headers["X-Architecture"],
-                        OS = (string)Request.Headers["X-OperatingSystem"],
-                        OSVersion = (string)Request.Headers["X-OperatingSystemVersion"], 
+                        MachineName = Request.Headers["X-MachineName"],
+                        Architecture = Request.Headers["X-Architecture"],
+                        OS = Request.Headers["X-OperatingSystem"],
+                        OSVersion = Request.Headers["X-OperatingSystemVersion"], 
                         RSAPublicKey = regAgentView.RSAPublicKey, 
                         IpAddresses = regAgentView.IpAddresses, 
                         Datacenter = regAgentView.Region, 
                         FlavorId = _agentManager.GetAgentFlavor(regAgentView.Flavor),
                     };
-                    regAgentView.AuthToken = (string)Request.Headers["X-Auth-Token"];
+                    regAgentView.AuthToken = Request.Headers["X-Auth-Token"];
 
                     if (mavm.FlavorId == -1)
                     {
@@ -609,10 +607,9 @@ namespace api.Controllers
                     }
                     if (!string.IsNullOrEmpty(regAgentView.ServiceNetEnabled))
                     {
-                        string str = regAgentView.ServiceNetEnabled;
                         try
                         {
-                            mavm.UseServiceNet = Convert.ToBoolean(str);
+                            mavm.UseServiceNet = Convert.ToBoolean(regAgentView.ServiceNetEnabled);
                         }
                         catch (FormatException fe)
                         {

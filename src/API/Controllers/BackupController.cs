@@ -258,7 +258,7 @@ namespace api.Controllers
                     }
                     catch (Exception e)
                     {
-                        log.Debug($"Exception in /backup/startscheduled likely due because the Backup Configuration \n                                    ID {backupAction.BackupConfigurationId} does not exist or is missing data. Exception: {e}", e);
+                        log.Debug($"Exception in /backup/startscheduled likely due because the Backup Configuration ID {backupAction.BackupConfigurationId} does not exist or is missing data. Exception: {e}", e);
                         return NotFound();
                     }
 

@@ -18,7 +18,7 @@ namespace api.Controllers
     [ApiController]
     public class ActivityController : DorrevioControllerBase
     {
-        private static readonly ILog log = LogManager.GetLogger(typeof(AgentController));
+        private static readonly ILog log = LogManager.GetLogger(typeof(ActivityController));
 
         private readonly IActivityManager _activityManager;
 

@@ -593,7 +593,7 @@ namespace api.Controllers
                         Datacenter = regAgentView.Region, 
                         FlavorId = _agentManager.GetAgentFlavor(regAgentView.Flavor),
                     };
-                    regAgentView.AuthToken = Request.Headers["X-Auth-Token"];
+                    regAgentView.AuthToken = Request.Headers[CustomCookies.AuthTokenHeader];
 
                     if (mavm.FlavorId == -1)
                     {
